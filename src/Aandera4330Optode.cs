@@ -168,7 +168,10 @@ namespace HWModules
 
                 if (msgLength > expectedResponseLength)
                 {
-                    for (var i = 0; i < (msgLength - expectedResponseLength); i++)
+                    gotResponse = false;
+                    for (var i = 0; i < (msgLength - expectedResponseLength) && !gotResponse; i++)
+                    {
+                        gotResponse = true;
                         for (var j = 0; j < expectedResponseLength; j++)
                             if ((byte)qRecord.byteArray[i + j] != expectedResponse[j])
                             {
@@ -177,7 +180,7 @@ namespace HWModules
                                 break;
 
                             }
-                    gotResponse = true;
+                    }
                 }
             }
 

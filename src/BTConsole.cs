@@ -118,12 +118,13 @@ namespace HWModules{
 
     public void SendLine(StringBuilder sbLineToSend) {
         if (BTSend) {
+            string lineToSend = sbLineToSend.ToString();
             sbTemp.Clear();
-            sbTemp.Append(sbLineToSend);
+            sbTemp.Append(lineToSend);
             sbTemp.AppendLine();
             Array.Clear(byteTemp, 0, 1024);
             Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbTemp.ToString()), byteTemp, sbTemp.Length);
-            IOPort.Write(byteTemp, 0, byteTemp.Length);
+            IOPort.Write(byteTemp, 0, sbTemp.Length);
         }
     }
 
@@ -152,7 +153,7 @@ namespace HWModules{
             if (Arrays.Contains(inBytes, dollarSign) >= 0) { //have to terminate each SBD message with an LF
                 try {
                     if (Utils.getField(inBytes, (byte)((int)';'), i, ref commandBytes) > 0) { //keeps the LF on the end of the command string
-                        Array.Copy(LF, 0, commandBytes, Array.IndexOf(commandBytes, 0), 1);
+                        Array.Copy(LF, 0, commandBytes, Array.IndexOf(commandBytes, (byte)0), 1);
                         sbCommand.Append(System.Text.Encoding.UTF8.GetChars(commandBytes));
                     }
                     else return;
@@ -203,18 +204,18 @@ namespace HWModules{
         double argValue = -1;
 
 
-        if (Array.IndexOf(consoleCommandMessage, 13) >= 0) {           //found a CR delimiter
+        if (Array.IndexOf(consoleCommandMessage, (byte)13) >= 0) {           //found a CR delimiter
             BTSend = true;
             sbTemp.Clear();
             sbTemp.Append("Processing Console Command: ");
-            sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, 13)));
+            sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13)));
             EngrLogger.writeToColumns(sbTemp);
             commaIndex = Array.IndexOf(consoleCommandMessage, (byte)((int)','));
 
             //process commands that have a comma separated argument
             if (commaIndex > 0) {
                 sbTemp.Clear();
-                sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, commaIndex + 1, Array.IndexOf(consoleCommandMessage, 13) - commaIndex - 1));
+                sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, commaIndex + 1, Array.IndexOf(consoleCommandMessage, (byte)13) - commaIndex - 1));
                 try {
                     argValue = double.Parse(sbTemp.ToString());
                     sbTemp.Clear();
@@ -224,7 +225,7 @@ namespace HWModules{
                 catch {
                     sbTemp.Clear();
                     sbTemp.Append("Error parsing console command argument: ");
-                    sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, 13) - 1));
+                    sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13) - 1));
                     EngrLogger.writeToColumns(sbTemp);
                 }
                 sbTemp.Clear();
@@ -290,7 +291,7 @@ namespace HWModules{
             }
             else {                                                                  //this is a command without an argument
                 sbTemp.Clear();
-                sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 1, Array.IndexOf(consoleCommandMessage, 13) - 1));
+                sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 1, Array.IndexOf(consoleCommandMessage, (byte)13) - 1));
                 switch (sbTemp.ToString().ToUpper()) { 
                     
                     case "GETDIR":
@@ -336,7 +337,7 @@ namespace HWModules{
          else {
             sbTemp.Clear();
             sbTemp.Append("Received non-CR terminated Console Command: ");
-            sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, 0) - 1));
+            sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)0) - 1));
             EngrLogger.writeToColumns(sbTemp);
         }
         sbConsoleCommand.Clear(); //gotten all our commands!

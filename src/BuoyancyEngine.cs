@@ -165,8 +165,7 @@ namespace HWModules
             double dist = double.NaN;
             ADCValue = bellowsPositionADC.readValue();   // Get the value
 
-            // The comparison is against the previously stored position, not the fresh ADC reading.
-            if (bellowsPosition != int.MaxValue)
+            if (ADCValue != int.MaxValue)
             {
                 // Flipping the top bit turns the ADC's offset-binary reading into two's
                 // complement, so zero volts maps to zero and full scale to plus or minus 2^31.
@@ -193,7 +192,7 @@ namespace HWModules
             double volts = double.NaN;
             double dist = double.NaN;
             ADCValue = bellowsPositionADC.readValue();// Get the value
-            if (bellowsPosition != int.MaxValue)
+            if (ADCValue != int.MaxValue)
             {
                 ADCValue = ADCValue ^ Int32.MinValue;     // Convert to signed
                 volts = (float)(ADCValue);                // Convert to float
@@ -278,7 +277,7 @@ namespace HWModules
                 sbTemp.Clear();
                 sbTemp.Append("Inner bellows exceeds upper limit, decreasing bellows position");
                 EngrLogger.writeToColumns(sbTemp);
-                if (!decreasingBuoyancy)
+                if (!increasingBuoyancy)
                     increaseBuoyancy(moveBellowsInsideLimitsJV);
                 // Returns 0 while still moving and 1 only once inside limits, so callers are
                 // expected to poll until 1.
@@ -289,7 +288,7 @@ namespace HWModules
                 sbTemp.Clear();
                 sbTemp.Append("Inner bellows below lower limit, increasing bellows position");
                 EngrLogger.writeToColumns(sbTemp);
-                if (!increasingBuoyancy)
+                if (!decreasingBuoyancy)
                     decreaseBuoyancy(moveBellowsInsideLimitsJV);
                 return 0;
             }

@@ -1,0 +1,8 @@
+namespace SWModules
+{
+    public enum CPFStates
+    {
+        TEST,
+        TEST_EXIT
+    }
+}

@@ -1,0 +1,8 @@
+namespace SWModules
+{
+    public enum QRecordType
+    {
+        QR_BTCONSOLE,
+        Optode
+    }
+}
