@@ -24,6 +24,7 @@ namespace Tests
         public BuoyancyEngineTests(EngineStarted started)
         {
             engine = started.Engine;
+            Rig.Devices.Clear("COM2");
             engine.stopMotor();
             SV.BellowsAtLowerLimit = false;
             SV.BellowsAtUpperLimit = false;
