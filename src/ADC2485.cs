@@ -33,8 +33,9 @@ namespace HWModules
 
             xActionReturn = Execute(xActions2485, 1000);
 
-            // Zero means nothing was transferred. Int32.MaxValue marks every failed read.
-            if (xActionReturn == 0) // no transaction executed
+            // Fewer bytes than the write and the four-byte read leave stale bytes in sampleBytes.
+            // Int32.MaxValue marks every failed read.
+            if (xActionReturn < mode4.Length + sampleBytes.Length) // not every byte transferred
             {
 
                 EngrLogger.writeToColumns("Error executing 2485 Transaction = " + xActionReturn);

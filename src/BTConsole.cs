@@ -158,7 +158,7 @@ namespace HWModules{
                     }
                     else return;
                 } catch {
-                    
+                    continue;
                 }
 
                 try {

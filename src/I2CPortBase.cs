@@ -18,6 +18,10 @@ namespace HWModules
         /// Counts live instances, so only the last Dispose releases the shared device.
         /// </summary>
         private static int _instanceCount;
+        /// <summary>
+        /// Guards the shared device and the instance count for every instance.
+        /// </summary>
+        private static readonly object _busLock = new object();
         private MotherBoard _mb;
         // for bit checking
         [Flags]
@@ -48,15 +52,18 @@ namespace HWModules
 
             Config = config;
 
-            if (G400I2C == null)
+            lock (_busLock)
             {
-                G400I2C = new I2CDevice(config);
+                if (G400I2C == null)
+                {
+                    G400I2C = new I2CDevice(config);
+                }
+                _instanceCount++;
             }
 
             SlotNumber = slotnumber;
             // instantiate the MotherBoard singleton
             _mb = MotherBoard.Instance;
-            _instanceCount++;
 
             // A slot above 6 sets a bit that has no enum name and is never toggled.
             _flPorts |= (FlPorts)(1 << slotnumber);// remember what ports we have actually used
@@ -86,42 +93,46 @@ namespace HWModules
             GC.SuppressFinalize(this);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)] // safe to call within threads
         private void Dispose(bool fDisposing)
         {
-            // A second Dispose does nothing, so each instance lowers the count at most once.
-            if (_isDiposed) return;
+            lock (_busLock) // safe to call within threads
+            {
+                // A second Dispose does nothing, so each instance lowers the count at most once.
+                if (_isDiposed) return;
 
-            try
-            {
-                if (_instanceCount <= 0)
-                    return;
-                _instanceCount--;
-                if (_instanceCount != 0)
-                    return;
-                if (G400I2C == null)
-                    return;
-                G400I2C.Dispose();
-                G400I2C = null;
-            }
-            finally
-            {
-                // Set in finally, so the object is marked disposed even on an early return.
-                _isDiposed = true;
+                try
+                {
+                    if (_instanceCount <= 0)
+                        return;
+                    _instanceCount--;
+                    if (_instanceCount != 0)
+                        return;
+                    if (G400I2C == null)
+                        return;
+                    G400I2C.Dispose();
+                    G400I2C = null;
+                }
+                finally
+                {
+                    // Set in finally, so the object is marked disposed even on an early return.
+                    _isDiposed = true;
+                }
             }
         }
 
         // Execute Transactions
-        [MethodImpl(MethodImplOptions.Synchronized)] // safe to call within threads
         public int Execute(I2CDevice.I2CTransaction[] xActions, int timeout)
         {
-            if (_isDiposed)
-                throw new ObjectDisposedException("Object Disposed Exception in I2CPortBase Execute");
-            // The shared device must carry this instance's address and clock before each run.
-            G400I2C.Config = Config; //Config must be non-null
-            int transCount = G400I2C.Execute(xActions, timeout);
+            lock (_busLock) // safe to call within threads
+            {
+                if (_isDiposed)
+                    throw new ObjectDisposedException("Object Disposed Exception in I2CPortBase Execute");
+                // The shared device must carry this instance's address and clock before each run.
+                G400I2C.Config = Config; //Config must be non-null
+                int transCount = G400I2C.Execute(xActions, timeout);
 
-            return transCount;
+                return transCount;
+            }
         }
 
         // shut off the physical port - seems to work

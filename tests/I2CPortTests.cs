@@ -36,6 +36,8 @@ namespace Tests
             {
                 File.WriteAllBytes("I2C38", new byte[] { 0x40, 0x12, 0x34, 0x56 });
                 Assert.Equal(0x40123456, adc.readValue());
+                File.WriteAllBytes("I2C38", new byte[] { 0x41, 0x00 });
+                Assert.Equal(Int32.MaxValue, adc.readValue());
                 File.WriteAllBytes("I2C38", new byte[] { 0xC0, 0x12, 0x34, 0x56 });
                 Assert.Equal(Int32.MaxValue, adc.readValue());
                 File.Delete("I2C38");
