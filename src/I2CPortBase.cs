@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Microsoft.SPOT.Hardware;
-using System.Runtime.CompilerServices;
 namespace HWModules
 {
     public class I2CPortBase
