@@ -49,13 +49,13 @@ namespace HWModules
         
         public static double IB
         {
-            get { return l; }
-            private set { l = value; }
+            get { return _ib; }
+            private set { _ib = value; }
         }
         public static double OB
         {
-            get { return m; }
-            private set { m = value; }
+            get { return _ob; }
+            private set { _ob = value; }
         }
 
         public void init()
@@ -148,14 +148,14 @@ namespace HWModules
         public static bool valveOpen = false;
         #region Properties
 
-        private static double l;
-        private static double m;
-        private double n;
+        private static double _ib;
+        private static double _ob;
+        private double _bellowsPosition;
 
         public double bellowsPosition
         {
-            get { return n; }
-            private set { n = value; }
+            get { return _bellowsPosition; }
+            private set { _bellowsPosition = value; }
         }
 
         public double getBellowsPositionMTS()
