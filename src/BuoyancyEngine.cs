@@ -176,7 +176,7 @@ namespace HWModules
                 dist = 2.5 + 5 * volts / 2147483648.0;
                 // Assumes the sensor's usable output starts at 0.1 V and spans 4.8 V over the
                 // 250.1 mm stroke; 0.1 V gives 0 mm and 4.9 V gives 250.1 mm.
-                bellowsPosition = (dist - 0.1) * (250.1 / 4.8);  // Maximum sensor length is 250.1mm
+                bellowsPosition = (dist - 0.1) * (sensorLength / 4.8);  // Maximum sensor length is 250.1mm
             }
 
             if (missionConfig.verbosityLevel > 5)
@@ -199,7 +199,7 @@ namespace HWModules
                 dist = 5 * volts / 2147483648.0;
                 // Shifts the -2.5 to 2.5 V range up to 0 to 5 V and scales by 100 per volt, so
                 // full scale reads 500.
-                bellowsPosition = (dist - -2.5) * 100.0;
+                bellowsPosition = (dist + 2.5) * 100.0;
                 if (missionConfig.verbosityLevel > 5)
                     EngrLogger.writeToColumns(EngrLogger.ColumnNums.dateTime, DateTime.Now,
                 EngrLogger.ColumnNums.state, SWModules.SV.CurrentState, EngrLogger.ColumnNums.comment, "Bellows Position",
@@ -412,10 +412,8 @@ namespace HWModules
             BuoyancyEngine.PlatVel.den = 100 + 2 * PlatVel.h * PlatVel.Tf + 2 * PlatVel.h * PlatVel.h;
             BuoyancyEngine.PlatVel.p1 = 100 / PlatVel.den;
             BuoyancyEngine.PlatVel.p2 = 2 * PlatVel.h * PlatVel.h / PlatVel.den;
-            // 352 and 50000 equal K and Ti, so this is K * h / Ti.
-            BuoyancyEngine.PlatVel.p3 = 352 * PlatVel.h / 50000;
-            // 15488 equals K * Td = 352 * 44, so this matches the K * Td / h form used in PlatVel.
-            BuoyancyEngine.PlatVel.p4 = 15488 / PlatVel.h;
+            BuoyancyEngine.PlatVel.p3 = PlatVel.K * PlatVel.h / PlatVel.Ti;
+            BuoyancyEngine.PlatVel.p4 = PlatVel.K * PlatVel.Td / PlatVel.h;
             BuoyancyEngine.PlatVel.p5 = PlatVel.h / PlatVel.Tt;
             // Clears the controller state so the integrator and filter do not carry values
             // computed under the previous constants.
