@@ -30,7 +30,7 @@ namespace HWModules{
         private static StringBuilder sbCommand = new StringBuilder(64);
         private static StringBuilder sbInBytes = new StringBuilder(256);
         private static byte[] commandBytes = new byte[64];
-        private static readonly byte[] LF = new byte[] { 0x0D }; //carriage return
+        private static readonly byte[] CR = new byte[] { 0x0D }; //carriage return
         private static readonly byte[] dollarSign = new byte[] { 0x24 };
         private static byte[] sbdwtByteArray = new byte[1024];
         private static byte[] sbdwtHeader = new byte[] { 0x41, 0x54, 0x2B, 0x53, 0x42, 0x44, 0x57, 0x54, 0x3D }; //header to write to mobile terminated message buffer BEFORE SENDING AN SBD MESSAGE that SENDS a message, converts to ASCII string AT+SBDWT=
@@ -63,14 +63,12 @@ namespace HWModules{
     private static bool directoryValid;
 
     private BTConsole() {
-        IOPort = new NativeUART("BTconsole", processMessage, "COM4", 115200, Parity.None, 8, StopBits.One, 5000, 20, true, 36, 10);
+        IOPort = new NativeUART("BTconsole", processMessage, "COM4", 115200, Parity.None, 8, StopBits.One, 5000, 20, true, STX, ETX);
     }
 
     public static BTConsole Instance {
         get {
-            instance = instance ?? (instance = new BTConsole());
-
-            return instance;
+            return instance ?? (instance = new BTConsole());
         }
     }
     public bool IsOpen {
@@ -122,7 +120,7 @@ namespace HWModules{
             sbTemp.Clear();
             sbTemp.Append(lineToSend);
             sbTemp.AppendLine();
-            Array.Clear(byteTemp, 0, 1024);
+            Array.Clear(byteTemp, 0, byteTemp.Length);
             Array.Copy(System.Text.Encoding.UTF8.GetBytes(sbTemp.ToString()), byteTemp, sbTemp.Length);
             IOPort.Write(byteTemp, 0, sbTemp.Length);
         }
@@ -152,8 +150,8 @@ namespace HWModules{
             sbInBytes.Clear();
             if (Arrays.Contains(inBytes, dollarSign) >= 0) { //have to terminate each SBD message with an LF
                 try {
-                    if (Utils.getField(inBytes, (byte)((int)';'), i, ref commandBytes) > 0) { //keeps the LF on the end of the command string
-                        Array.Copy(LF, 0, commandBytes, Array.IndexOf(commandBytes, (byte)0), 1);
+                    if (Utils.getField(inBytes, (byte)';', i, ref commandBytes) > 0) { //puts a CR on the end of the command string
+                        Array.Copy(CR, 0, commandBytes, Array.IndexOf(commandBytes, (byte)0), 1);
                         sbCommand.Append(System.Text.Encoding.UTF8.GetChars(commandBytes));
                     }
                     else return;
@@ -210,7 +208,7 @@ namespace HWModules{
             sbTemp.Append("Processing Console Command: ");
             sbTemp.Append(System.Text.Encoding.UTF8.GetChars(consoleCommandMessage, 0, Array.IndexOf(consoleCommandMessage, (byte)13)));
             EngrLogger.writeToColumns(sbTemp);
-            commaIndex = Array.IndexOf(consoleCommandMessage, (byte)((int)','));
+            commaIndex = Array.IndexOf(consoleCommandMessage, (byte)',');
 
             //process commands that have a comma separated argument
             if (commaIndex > 0) {
