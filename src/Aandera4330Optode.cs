@@ -173,7 +173,7 @@ namespace HWModules
                     {
                         gotResponse = true;
                         for (var j = 0; j < expectedResponseLength; j++)
-                            if ((byte)qRecord.byteArray[i + j] != expectedResponse[j])
+                            if (qRecord.byteArray[i + j] != expectedResponse[j])
                             {
                                 // we're not done with this message, keep waiting for a carriage return
                                 gotResponse = false;
