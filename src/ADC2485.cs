@@ -46,12 +46,8 @@ namespace HWModules
             // be 01 or 10.
             if ((sampleBytes[0] >= 192) || (sampleBytes[0] < 64))
             {
-                {
-
-                    EngrLogger.writeToColumns("2485 Sample out of range");
-                    return Int32.MaxValue;
-                }
-
+                EngrLogger.writeToColumns("2485 Sample out of range");
+                return Int32.MaxValue;
             }
 
 
