@@ -6,7 +6,7 @@ namespace HWModules
     public class I2CPortBase
     {
         // Data Members
-        private bool _isDiposed;
+        private bool _isDisposed;
         public I2CDevice.Configuration Config;
         /// <summary>
         /// One I2C device is shared by every port instance. It is created with the first instance's
@@ -74,14 +74,14 @@ namespace HWModules
         // Create I2C Transactions
         public I2CDevice.I2CReadTransaction CreateReadTransaction(byte[] buffer)
         {
-            if (_isDiposed) throw new ObjectDisposedException("Object Disposed Exception in I2CPortBase CreateReadTransaction");
+            if (_isDisposed) throw new ObjectDisposedException("Object Disposed Exception in I2CPortBase CreateReadTransaction");
 
             return I2CDevice.CreateReadTransaction(buffer);
         }
 
         public I2CDevice.I2CWriteTransaction CreateWriteTransaction(byte[] buffer)
         {
-            if (_isDiposed) throw new ObjectDisposedException("Object Disposed Exception in I2CPortBase CreateWriteTransaction");
+            if (_isDisposed) throw new ObjectDisposedException("Object Disposed Exception in I2CPortBase CreateWriteTransaction");
 
             return I2CDevice.CreateWriteTransaction(buffer);
         }
@@ -97,7 +97,7 @@ namespace HWModules
             lock (_busLock) // safe to call within threads
             {
                 // A second Dispose does nothing, so each instance lowers the count at most once.
-                if (_isDiposed) return;
+                if (_isDisposed) return;
 
                 try
                 {
@@ -114,7 +114,7 @@ namespace HWModules
                 finally
                 {
                     // Set in finally, so the object is marked disposed even on an early return.
-                    _isDiposed = true;
+                    _isDisposed = true;
                 }
             }
         }
@@ -124,13 +124,11 @@ namespace HWModules
         {
             lock (_busLock) // safe to call within threads
             {
-                if (_isDiposed)
+                if (_isDisposed)
                     throw new ObjectDisposedException("Object Disposed Exception in I2CPortBase Execute");
                 // The shared device must carry this instance's address and clock before each run.
                 G400I2C.Config = Config; //Config must be non-null
-                int transCount = G400I2C.Execute(xActions, timeout);
-
-                return transCount;
+                return G400I2C.Execute(xActions, timeout);
             }
         }
 
